@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+
+using CommonFunc;
+using CentralControl.DBDAO;
+using CentralControl.BaseData;
+using System.Threading;
+
+namespace CentralControl.App_Code
+{
+    /// <summary>
+    /// Station logic for a middle scan point that sends every arriving cart to the fixed target
+    /// 2009.
+    /// </summary>
+    public class Logic2008MiddleLocator
+    {
+        Thread InputMaterialThread;
+
+        private PlcHelper plcHelper;
+
+        #region 属性
+
+        /// <summary>
+        /// 是否正在读写PLC 确保数据完整
+        /// </summary>
+        private Boolean IsPlcRead { get; set; }
+
+        /// <summary>
+        /// 线体编号
+        /// </summary>
+        private String LineNo { get; set; }
+        private NodeSetting ScanPoint { get; set; }
+
+        /// <summary>
+        /// 是否正在运行
+        /// </summary>
+        private Boolean IsRuning { get; set; }
+
+        private NodeSetting otherLocatorPoint1 { get; set; }
+        private NodeSetting otherLocatorPoint2 { get; set; }
+        #endregion
+        #region 构造方法
+        /// <summary>
+        /// Clears the target and handshake words at startup so no stale handshake survives a
+        /// restart. A missing node makes ScanPoint null and the PLC calls throw into the catch.
+        /// </summary>
+        public Logic2008MiddleLocator(PlcHelper plc, String nodeno)
+        {
+            try
+            {
+                ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == nodeno);
+                if (ScanPoint != null)
+                {
+                    LineNo = ScanPoint.LineCatchArea != null ? ScanPoint.LineCatchArea.LineNo : "1";
+                }
+                else
+                {
+                    Logger log = new Logger();
+                    log.Log("创建线体,未找到扫描点位");
+                }
+                plcHelper = plc;
+                var readFlag = plcHelper.Read(ScanPoint.PlcSetting5);
+                plcHelper.Write(ScanPoint.PlcSetting4, 0);
+                plcHelper.Write(ScanPoint.PlcSetting5, 0);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("站点" + nodeno + " 初始化数据异常" + ex.Message);
+                Logger log = new Logger();
+                log.Error("站点" + nodeno + " 初始化数据异常" + ex.Message);
+            }
+        }
+        #endregion
+
+        #region 启动
+        public void StartPoint()
+        {
+            InputMaterialThread = new Thread(MonitorInLocatorPoint);
+            InputMaterialThread.Start();
+        }
+        #endregion
+
+        #region 工作方法
+
+        /// <summary>
+        /// Polls every 300 ms. Entry fires only when the flag and target are both 0, so each cart
+        /// is handled once until the exit branch resets them.
+        /// </summary>
+        public void MonitorInLocatorPoint()
+        {
+            Logger log = new Logger();
+            while (true)
+            {
+                try
+                {
+                    var CarNo = plcHelper.Read(ScanPoint.PlcSetting1);
+                    string carno = Common.getCarNoByPlcPoint(CarNo);
+                    var InPoint = plcHelper.Read(ScanPoint.PlcSetting2);
+                    var OutPoint = plcHelper.Read(ScanPoint.PlcSetting3);
+                    var MuPoint = plcHelper.Read(ScanPoint.PlcSetting4);
+                    var Readflage = plcHelper.Read(ScanPoint.PlcSetting5);
+                    if (carno != null && InPoint != null && OutPoint != null && MuPoint != null && Readflage != null)
+                    {
+
+                        // Entry condition: valid cart number, cart in position (in=1, out=0), and
+                        // no pending handshake (flag=0, target=0).
+                        if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(Readflage) == 0 && Convert.ToInt32(MuPoint) == 0 && Convert.ToInt32(InPoint) == 1 && Convert.ToInt32(OutPoint) == 0 && !IsPlcRead)
+                        {
+                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+
+                            // Fixed destination for every cart passing this point.
+                            int  MUT = 2009;
+
+                            DBService.AddSystemLog(ScanPoint.NodeNo, car);
+                            // Target is written before the flag so the PLC never sees flag=1 with
+                            // an empty target.
+                            plcHelper.Write(ScanPoint.PlcSetting4, MUT);
+                            plcHelper.Write(ScanPoint.PlcSetting5, 1);
+                            log.Log("node:" + ScanPoint.NodeNo + "  plc:" + ScanPoint.PlcSetting4.PlcNo + " mu:" + MUT);
+
+                            DBService.AddSystemLog(ScanPoint.NodeNo, car);
+                        }
+                        else if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(OutPoint) == 1 && Convert.ToInt32(Readflage) == 1)
+                        {
+                            log.Log(" 小车离开了 [" + LineNo + "]号上件点");
+                            plcHelper.Write(ScanPoint.PlcSetting4, 0);
+                            plcHelper.Write(ScanPoint.PlcSetting5, 0);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    log.Error("Logic1002UpLocator异常: " + ScanPoint.NodeNo + " :" + ex.Message + ex.StackTrace);
+                }
+                Thread.Sleep(300);
+            }
+        }
+        #endregion
+    }
+}
