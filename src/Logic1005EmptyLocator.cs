@@ -1,11 +1,9 @@
 using CentralControl.BaseData;
-using CentralControl.CentralHandler;
 using CentralControl.DBDAO;
 using CommonFunc;
 using System;
 using System.Linq;
 using System.Threading;
-using CentralControl.BaseErrMessage;
 
 namespace CentralControl.App_Code
 {

@@ -1,6 +1,7 @@
 using CentralControl.BaseData;
 using CentralControl.DBDAO;
 using CommonFunc;
+using PELDEREL.Thrift;
 using Snap7;
 using System;
 using System.Collections.Generic;
@@ -90,15 +91,15 @@ namespace CentralControl.App_Code
                          
                         // A new connection is opened and disposed on each push, so a client
                         // restart needs no reconnect logic.
-                        using (Thrift.Transport.TTransport transport = new Thrift.Transport.TSocket(
-                            node.LocalThriftip, Convert.ToInt32(node.LocalThriftport)))
+                        using (Thrift.Transport.TTransport transport = new Thrift.Transport.Client.TSocketTransport(
+                            node.LocalThriftip, Convert.ToInt32(node.LocalThriftport), new Thrift.TConfiguration()))
                         {
                             using (Thrift.Protocol.TProtocol protocol = new Thrift.Protocol.TBinaryProtocol(transport))
                             {
                                 ThriftService.Client client = new
                                ThriftService.Client(protocol);
-                                transport.Open();
-                                string result = client.GetReceiveCarNo(carno.ToString());
+                                transport.OpenAsync().Wait();
+                                string result = client.GetReceiveCarNo(carno.ToString()).Result;
                                 if (result == "")
                                 { 
                                 }

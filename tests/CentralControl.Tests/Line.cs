@@ -1,0 +1,123 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using CentralControl.App_Code;
+using CentralControl.BaseData;
+using CentralControl.DBDAO;
+using Npgsql;
+using PELDEREL.Thrift;
+using PlcSim;
+using Thrift;
+using Thrift.Protocol;
+using Thrift.Transport.Client;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CentralControl.Tests
+{
+    /// <summary>
+    /// The line as the program joins it, started once for every test: the database emptied of
+    /// carts and requests, the PLC stand-in on port 102, a saved cart, then SystemInit.
+    /// </summary>
+    public class Line
+    {
+        public static readonly PlcServer Plc = new PlcServer();
+
+        public Line()
+        {
+            Plc.Start();
+            Sql("truncate carrealinfo, carhistory, carmaterial, carproduct, uplinescancar, offlinemateriallist, systemlog,"
+                + " materialinfo, materialbom restart identity");
+            // The box scanner shows no box.
+            SetText(3002, 65, "NOREAD");
+            DBService.AddCarRealRecord(new CarRealInfo { CarNo = "900", LocatorId = 1, OptDt = DateTime.Now });
+            DBService.AddCarMaterial(new CarMaterial { carNo = "900", materialNo = "M900", materialBarno = "M900#1" });
+            new MainCentralControl().SystemInit();
+        }
+
+        public static void Sql(string sql)
+        {
+            using (var connection = new NpgsqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["CentralControl"].ConnectionString))
+            {
+                connection.Open();
+                new NpgsqlCommand(sql, connection).ExecuteNonQuery();
+            }
+        }
+
+        public static void SetWord(int db, int address, int value)
+        {
+            byte[] block = Plc.Block(db);
+            lock (block)
+            {
+                block[address] = (byte)(value >> 8);
+                block[address + 1] = (byte)value;
+            }
+        }
+
+        public static int Word(int db, int address)
+        {
+            byte[] block = Plc.Block(db);
+            lock (block)
+            {
+                return (block[address] << 8) + block[address + 1];
+            }
+        }
+
+        public static void SetText(int db, int address, string text)
+        {
+            byte[] block = Plc.Block(db);
+            lock (block)
+            {
+                Array.Clear(block, address, 100);
+                System.Text.Encoding.ASCII.GetBytes(text).CopyTo(block, address);
+            }
+        }
+
+        /// <summary>
+        /// Sets a station's PLC words: cart number, cart in place, cart leaving or acknowledged.
+        /// </summary>
+        public static void Signals(int node, int carno, int inPlace, int leaving)
+        {
+            SetWord(node, 0, carno);
+            SetWord(node, 2, inPlace);
+            SetWord(node, 4, leaving);
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Holds the program's station threads off the shared lists while a test changes them.
+        /// </summary>
+        public static void ClearCars()
+        {
+            StaticData.CarRealList = new System.Collections.Generic.List<CarRealInfo>();
+            Sql("truncate offlinemateriallist restart identity");
+        }
+
+        public static string Call(int port, Func<ThriftService.Client, Task<string>> call)
+        {
+            using (Thrift.Transport.TTransport transport = new TSocketTransport("127.0.0.1", port, new TConfiguration()))
+            {
+                transport.OpenAsync().Wait();
+                using (var client = new ThriftService.Client(new TBinaryProtocol(transport)))
+                {
+                    return call(client).Result;
+                }
+            }
+        }
+    }
+
+    [CollectionDefinition("line")]
+    public class LineCollection : ICollectionFixture<Line>
+    {
+    }
+}
