@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Threading;
 using CentralControl.BaseData;
@@ -30,12 +31,36 @@ namespace CentralControl.App_Code
 
                 StaticData.MateriaList = DBService.GetMaterialInfoList(""); //初始化放这
                 StaticData.NodeSettingList = DBService.GetNodeSettingList("", StaticData.LineCatchAreaList); //初始化放这
+                StaticData.MaterialBomList = DBService.GetMaterialBomList();
+                StaticData.CarRealList = DBService.GetCarRealList(StaticData.LineCatchAreaList);
+
+                ipaddress = ConfigurationManager.AppSettings["PlcIpAddress"];
+                StaticData.plcHelper = new PlcHelper();
+                StaticData.plcConnectionState = StaticData.plcHelper.Connection(ipaddress);
 
                 /* -- 首次启动 plc通讯，读取下料口
                  *    放入到放到车辆人物管理里 running
                  */
                 Logic101_104UpLine logicLine1 = new Logic101_104UpLine(StaticData.plcHelper, "101");
                 logicLine1.StartPoint();
+                new Logic1003InputLocator(StaticData.plcHelper, "1003").StartPoint();
+                new Logic1005EmptyLocator(StaticData.plcHelper, "1005").StartPoint();
+                new Logic1006EmptyLocator(StaticData.plcHelper, "1006").StartPoint();
+                new Logic2003BackLocator(StaticData.plcHelper, "2003").StartPoint();
+                foreach (string nodeno in new[] { "2004", "2009", "2010", "2011" })
+                {
+                    new Logic2004_2009_2010_2011UpLocator(StaticData.plcHelper, nodeno).StartPoint();
+                }
+                new Logic2006_2005UpLocator(StaticData.plcHelper, "2006").StartPoint();
+                new Logic2006_2005UpLocator(StaticData.plcHelper, "2005").StartPoint();
+                new Logic2008MiddleLocator(StaticData.plcHelper, "2008").StartPoint();
+                new Logic3001OffLine(StaticData.plcHelper, "3001", "3002", 7912).StartPoint();
+                new Logic4001_4002OutLocator(StaticData.plcHelper, "4001").StartPoint();
+                new Logic4001_4002OutLocator(StaticData.plcHelper, "4002").StartPoint();
+
+                new Thread(TaskCheckStart).Start();
+                OffMaterialScanThread = new Thread(ScanMaterialFromScan);
+                OffMaterialScanThread.Start();
             }
             catch (Exception ex)
             {
@@ -76,8 +101,7 @@ namespace CentralControl.App_Code
                         // value counts as still connected.
                         if (value1 == null && value2 == null && value3 == null && value4 == null && value5 == null)
                         {
-                            // Reconnects to ipaddress, which is never assigned in this class, so
-                            // it stays null unless set elsewhere.
+                            // Reconnects to ipaddress, the PLC address setting read by SystemInit.
                             StaticData.plcConnectionState = StaticData.plcHelper.Connection(ipaddress);
                             logger.Log("定时检测plc读取状态,短线重连");
                         }

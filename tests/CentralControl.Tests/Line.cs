@@ -84,6 +84,24 @@ namespace CentralControl.Tests
             SetWord(node, 4, leaving);
         }
 
+        /// <summary>
+        /// Stops the PLC stand-in for whileGone, starts it again and waits until the program's
+        /// reconnect loop (TaskCheckStart, every 20 s) reads the PLC again.
+        /// </summary>
+        public static void PlcGone(Action whileGone)
+        {
+            Plc.Stop();
+            try
+            {
+                whileGone();
+            }
+            finally
+            {
+                Plc.Start();
+            }
+            WaitFor(() => StaticData.plcHelper.Read(StaticData.NodeSettingList[0].PlcSetting1) != null, 45);
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);

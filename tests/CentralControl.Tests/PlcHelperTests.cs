@@ -52,16 +52,11 @@ namespace CentralControl.Tests
         {
             PlcHelper plc = Connected();
             PlcSetting point = Point("DB1.DBW50", PlcTypeEum.DBW, 2);
-            Line.Plc.Stop();
-            try
+            Line.PlcGone(() =>
             {
                 Assert.Null(plc.Read(point));
                 Assert.False(plc.Connection("127.0.0.1"));
-            }
-            finally
-            {
-                Line.Plc.Start();
-            }
+            });
             Assert.True(plc.Connection("127.0.0.1"));
             Assert.Equal(0, plc.Read(point));
         }

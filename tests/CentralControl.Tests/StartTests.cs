@@ -1,0 +1,37 @@
+using System.Linq;
+using CentralControl.App_Code;
+using Xunit;
+
+namespace CentralControl.Tests
+{
+    [Collection("line")]
+    public class StartTests
+    {
+        [Fact]
+        public void SystemInitLoadsTheListsAndStartsTheStations()
+        {
+            Assert.Equal(16, StaticData.NodeSettingList.Count);
+            Assert.Equal(6, StaticData.LineCatchAreaList.Count);
+            Assert.True(StaticData.plcConnectionState);
+            var saved = StaticData.CarRealList.Single(t => t.CarNo == "900");
+            Assert.Equal("11", saved.LocatorArea.AreaNo);
+            Assert.Equal("M900", saved.LoadingMaterial.Single().materialNo);
+
+            Line.Signals(1003, 7, 1, 0);
+            Line.WaitFor(() => Line.Word(1003, 6) == 1 && Line.Word(1003, 8) == 1);
+            Line.Signals(1003, 0, 0, 0);
+        }
+
+        [Fact]
+        public void TaskCheckStartReconnectsWhenThePlcComesBack()
+        {
+            Line.PlcGone(() => System.Threading.Thread.Sleep(1000));
+
+            Line.Signals(1003, 8, 1, 0);
+            Line.WaitFor(() => Line.Word(1003, 6) == 1 && Line.Word(1003, 8) == 1);
+            Line.Signals(1003, 8, 1, 1);
+            Line.WaitFor(() => Line.Word(1003, 6) == 0 && Line.Word(1003, 8) == 0);
+            Line.Signals(1003, 0, 0, 0);
+        }
+    }
+}
