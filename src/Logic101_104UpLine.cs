@@ -32,11 +32,13 @@ namespace CentralControl.App_Code
 
         private PlcHelper plcHelper;
         /// <summary>
-        /// The plc and nodeno arguments are not stored here, so plcHelper, ScanPoint and LineNo
-        /// keep their default values unless they are set elsewhere.
+        /// Keeps the PLC and the station's node; the line is the node's area's, else "1".
         /// </summary>
         public Logic101_104UpLine(PlcHelper plc, string nodeno) {
             Thriftpoint = 7911;
+            plcHelper = plc;
+            ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == nodeno);
+            LineNo = ScanPoint != null && ScanPoint.LineCatchArea != null ? ScanPoint.LineCatchArea.LineNo : "1";
         }
         
 
@@ -92,7 +94,7 @@ namespace CentralControl.App_Code
                         // A new connection is opened and disposed on each push, so a client
                         // restart needs no reconnect logic.
                         using (Thrift.Transport.TTransport transport = new Thrift.Transport.Client.TSocketTransport(
-                            node.LocalThriftip, Convert.ToInt32(node.LocalThriftport), new Thrift.TConfiguration()))
+                            node.LocalThriftip, Convert.ToInt32(node.LocalThriftport), false, new Thrift.TConfiguration()))
                         {
                             using (Thrift.Protocol.TProtocol protocol = new Thrift.Protocol.TBinaryProtocol(transport))
                             {
@@ -371,6 +373,7 @@ namespace CentralControl.App_Code
                                     carinfo.HadNumber = carmaterqueue.Count;
                                     carinfo.IsOver = 0;
                                     carinfo.Id = DBService.AddCarRealRecord(carinfo);
+                                    StaticData.CarRealList.Add(carinfo);
                                 }
                                 else
                                 {

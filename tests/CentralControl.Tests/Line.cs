@@ -34,14 +34,20 @@ namespace CentralControl.Tests
             DBService.AddCarRealRecord(new CarRealInfo { CarNo = "900", LocatorId = 1, OptDt = DateTime.Now });
             DBService.AddCarMaterial(new CarMaterial { carNo = "900", materialNo = "M900", materialBarno = "M900#1" });
             new MainCentralControl().SystemInit();
+            CarsAtStart = StaticData.CarRealList;
         }
 
-        public static void Sql(string sql)
+        /// <summary>
+        /// The carts SystemInit loaded, before any test replaced them.
+        /// </summary>
+        public static System.Collections.Generic.List<CarRealInfo> CarsAtStart;
+
+        public static object Sql(string sql)
         {
             using (var connection = new NpgsqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["CentralControl"].ConnectionString))
             {
                 connection.Open();
-                new NpgsqlCommand(sql, connection).ExecuteNonQuery();
+                return new NpgsqlCommand(sql, connection).ExecuteScalar();
             }
         }
 
@@ -85,10 +91,10 @@ namespace CentralControl.Tests
         }
 
         /// <summary>
-        /// Stops the PLC stand-in for whileGone, starts it again and waits until the program's
-        /// reconnect loop (TaskCheckStart, every 20 s) reads the PLC again.
+        /// Stops the PLC stand-in for whileGone, starts it again and waits until the program reads
+        /// the PLC again: reconnected here, or by its own loop (TaskCheckStart, every 20 s).
         /// </summary>
-        public static void PlcGone(Action whileGone)
+        public static void PlcGone(Action whileGone, bool waitForReconnectLoop = false)
         {
             Plc.Stop();
             try
@@ -98,6 +104,10 @@ namespace CentralControl.Tests
             finally
             {
                 Plc.Start();
+            }
+            if (!waitForReconnectLoop)
+            {
+                StaticData.plcHelper.Connection("127.0.0.1");
             }
             WaitFor(() => StaticData.plcHelper.Read(StaticData.NodeSettingList[0].PlcSetting1) != null, 45);
         }
@@ -121,11 +131,24 @@ namespace CentralControl.Tests
             Sql("truncate offlinemateriallist restart identity");
         }
 
+        /// <summary>
+        /// Products P100 (children M100000001, M200000002) and P200 (M100000001), loaded as at
+        /// the start.
+        /// </summary>
+        public static void Products()
+        {
+            Sql("truncate materialinfo, materialbom restart identity;"
+                + " insert into materialinfo values ('P100', '成品A'), ('P200', '成品B');"
+                + " insert into materialbom (materialno, childmaterialno) values ('P100', 'M100000001'), ('P100', 'M200000002'),"
+                + " ('P200', 'M100000001')");
+            StaticData.MateriaList = DBService.GetMaterialInfoList("");
+            StaticData.MaterialBomList = DBService.GetMaterialBomList();
+        }
+
         public static string Call(int port, Func<ThriftService.Client, Task<string>> call)
         {
-            using (Thrift.Transport.TTransport transport = new TSocketTransport("127.0.0.1", port, new TConfiguration()))
+            using (Thrift.Transport.TTransport transport = new TSocketTransport("127.0.0.1", port, new TConfiguration(), 30000))
             {
-                transport.OpenAsync().Wait();
                 using (var client = new ThriftService.Client(new TBinaryProtocol(transport)))
                 {
                     return call(client).Result;

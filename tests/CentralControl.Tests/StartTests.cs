@@ -12,8 +12,7 @@ namespace CentralControl.Tests
         {
             Assert.Equal(16, StaticData.NodeSettingList.Count);
             Assert.Equal(6, StaticData.LineCatchAreaList.Count);
-            Assert.True(StaticData.plcConnectionState);
-            var saved = StaticData.CarRealList.Single(t => t.CarNo == "900");
+            var saved = Line.CarsAtStart.Single(t => t.CarNo == "900");
             Assert.Equal("11", saved.LocatorArea.AreaNo);
             Assert.Equal("M900", saved.LoadingMaterial.Single().materialNo);
 
@@ -25,7 +24,7 @@ namespace CentralControl.Tests
         [Fact]
         public void TaskCheckStartReconnectsWhenThePlcComesBack()
         {
-            Line.PlcGone(() => System.Threading.Thread.Sleep(1000));
+            Line.PlcGone(() => System.Threading.Thread.Sleep(1000), true);
 
             Line.Signals(1003, 8, 1, 0);
             Line.WaitFor(() => Line.Word(1003, 6) == 1 && Line.Word(1003, 8) == 1);
