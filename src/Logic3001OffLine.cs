@@ -106,13 +106,12 @@ namespace CentralControl.App_Code
         private void NoticeMaterialInfo()
         {
             Logger log = new Logger();
-            // Seeds the duplicate check from the last recorded entry. Below it is compared against
-            // the 9-character material code, while here it is seeded with ProductBarNo.
+            // Seeds the duplicate check with the material code of the last recorded entry.
             OffLineMaterialList offmate = StaticData.OffMaterialList.LastOrDefault();
             string lastbarcode = "";
             if (offmate != null)
             {
-                lastbarcode = offmate.ProductBarNo;
+                lastbarcode = offmate.MaterialNo;
             }
 
             while (true)
@@ -140,8 +139,8 @@ namespace CentralControl.App_Code
                             string barcode = tmpcode.Substring(63, 24).ToUpper();
                             string materialcode = tmpcode.Substring(63, 9).ToUpper();
                             log.Log("扫描物料信息" + barcode + " [" + materialcode + "]");
-                            // lastbarcode is never updated inside the loop, so the same box is
-                            // recorded again on every poll while it stays in view.
+                            // lastbarcode keeps the last recorded material code, so a box that
+                            // stays in view is recorded once.
                             if (lastbarcode != materialcode)
                             {
                                 OffLineMaterialList scan = new OffLineMaterialList();
@@ -157,6 +156,7 @@ namespace CentralControl.App_Code
                                 int id = DBService.AddOffLineMaterialList(scan);
                                 scan.Id = id;
                                 StaticData.OffMaterialList.Add(scan);
+                                lastbarcode = materialcode;
                             }
                         }
                     }

@@ -103,10 +103,10 @@ namespace CentralControl.App_Code
                             res = "";
                             StartAddress = Convert.ToInt32(strArray[1].Replace("DBB", ""));
                             Size = Convert.ToInt32(data.PlcValueLength);
-                            // The buffer has 13 bytes, so PlcValueLength must be 13 or less. The
-                            // string is built from bytes 2 to 12, which skips what appear to be
-                            // the two S7 string header bytes.
-                            byte[] msg = new byte[13];
+                            // PlcValueLength bytes are read into a buffer of at least 13. The
+                            // string is built from byte 2 to the end, which skips what appear to
+                            // be the two S7 string header bytes.
+                            byte[] msg = new byte[Math.Max(Size, 13)];
                             Result = Client.DBRead(DBNumber, StartAddress, Size, msg);
                             if (Result == 0)
                             {
@@ -125,6 +125,10 @@ namespace CentralControl.App_Code
                                         res += ((char)(int.Parse(msg[10].ToString()))).ToString();
                                         res += ((char)(int.Parse(msg[11].ToString()))).ToString();
                                         res += ((char)(int.Parse(msg[12].ToString()))).ToString();
+                                        for (int i = 13; i < msg.Length; i++)
+                                        {
+                                            res += ((char)(int.Parse(msg[i].ToString()))).ToString();
+                                        }
                                     }
                                     else {
                                         return null;

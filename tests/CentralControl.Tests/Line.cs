@@ -123,7 +123,7 @@ namespace CentralControl.Tests
         }
 
         /// <summary>
-        /// Holds the program's station threads off the shared lists while a test changes them.
+        /// Starts a test with no carts in memory and no off-line material requests.
         /// </summary>
         public static void ClearCars()
         {

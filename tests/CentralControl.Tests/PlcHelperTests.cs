@@ -33,6 +33,7 @@ namespace CentralControl.Tests
 
             Assert.Equal(513, plc.Read(Point("DB1.DBW10", PlcTypeEum.DBW, 2)));
             Assert.Equal("AB1234567X9", plc.Read(Point("DB1.DBB20", PlcTypeEum.DBB, 13)));
+            Assert.Equal("AB1234567X9Z", ((string)plc.Read(Point("DB1.DBB20", PlcTypeEum.DBB, 40))).TrimEnd('\0'));
             Assert.Equal("1", plc.Read(Point("DB1.DBX200.0", PlcTypeEum.DBX, 1)));
             Assert.Equal("0", plc.Read(Point("DB1.DBX200.1", PlcTypeEum.DBX, 1)));
             Assert.Equal("1", plc.Read(Point("DB1.DBX200.2", PlcTypeEum.DBX, 1)));
