@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CentralControl.App_Code;
@@ -128,7 +129,58 @@ namespace CentralControl.Tests
         public static void ClearCars()
         {
             StaticData.CarRealList = new System.Collections.Generic.List<CarRealInfo>();
+            StaticData.OffMaterialList = new System.Collections.Generic.List<OffLineMaterialList>();
             Sql("truncate offlinemateriallist restart identity");
+        }
+
+        public static LineCatchArea Area(string areano)
+        {
+            return StaticData.LineCatchAreaList.Single(t => t.AreaNo == areano);
+        }
+
+        /// <summary>
+        /// A saved cart in the program's list, standing in area (if any) with product's load (if any).
+        /// </summary>
+        public static CarRealInfo Car(string carno, LineCatchArea area = null, string product = null)
+        {
+            CarRealInfo car = new CarRealInfo { CarNo = carno, LocatorId = area?.Id ?? 0, LocatorArea = area, HadNumber = 1, OptDt = DateTime.Now };
+            if (product != null)
+            {
+                car.LoadingMaterial.Add(new CarMaterial { carNo = carno, materialNo = "M" + product });
+                car.LoadingProduct.Add(new CarProduct { carNo = carno, productNo = product });
+            }
+            car.Id = DBService.AddCarRealRecord(car);
+            StaticData.CarRealList.Add(car);
+            return car;
+        }
+
+        public static CarRealInfo Saved(string carno)
+        {
+            return DBService.GetCarRealList(StaticData.LineCatchAreaList).Single(t => t.CarNo == carno);
+        }
+
+        /// <summary>
+        /// A cart arrives at node: the station writes target and its flag, the PLC acknowledges
+        /// and the station clears both.
+        /// </summary>
+        public static void Handshake(int node, int carno, int target)
+        {
+            Signals(node, carno, 1, 0);
+            WaitFor(() => Word(node, 6) == target && Word(node, 8) == 1);
+            Signals(node, carno, 1, 1);
+            WaitFor(() => Word(node, 6) == 0 && Word(node, 8) == 0);
+            Signals(node, 0, 0, 0);
+        }
+
+        /// <summary>
+        /// A cart arrives at node and the station writes nothing.
+        /// </summary>
+        public static void NoAnswer(int node, int carno)
+        {
+            Signals(node, carno, 1, 0);
+            Thread.Sleep(1500);
+            Assert.Equal(0, Word(node, 6) + Word(node, 8));
+            Signals(node, 0, 0, 0);
         }
 
         /// <summary>

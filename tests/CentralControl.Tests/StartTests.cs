@@ -16,9 +16,7 @@ namespace CentralControl.Tests
             Assert.Equal("11", saved.LocatorArea.AreaNo);
             Assert.Equal("M900", saved.LoadingMaterial.Single().materialNo);
 
-            Line.Signals(1003, 7, 1, 0);
-            Line.WaitFor(() => Line.Word(1003, 6) == 1 && Line.Word(1003, 8) == 1);
-            Line.Signals(1003, 0, 0, 0);
+            Line.Handshake(1003, 7, 1);
         }
 
         [Fact]
@@ -26,11 +24,7 @@ namespace CentralControl.Tests
         {
             Line.PlcGone(() => System.Threading.Thread.Sleep(1000), true);
 
-            Line.Signals(1003, 8, 1, 0);
-            Line.WaitFor(() => Line.Word(1003, 6) == 1 && Line.Word(1003, 8) == 1);
-            Line.Signals(1003, 8, 1, 1);
-            Line.WaitFor(() => Line.Word(1003, 6) == 0 && Line.Word(1003, 8) == 0);
-            Line.Signals(1003, 0, 0, 0);
+            Line.Handshake(1003, 8, 1);
         }
     }
 }

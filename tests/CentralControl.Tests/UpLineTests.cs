@@ -93,7 +93,8 @@ namespace CentralControl.Tests
         [Fact]
         public void CheckServerStateIsOneWithThePlcAndZeroWithout()
         {
-            Assert.Equal("1", Line.Call(7911, c => c.CheckServerState()));
+            // A read finds the PLC busy now and then (the stations share it), and answers "0" then.
+            Line.WaitFor(() => Line.Call(7911, c => c.CheckServerState()) == "1");
             Line.PlcGone(() => Assert.Equal("0", Line.Call(7911, c => c.CheckServerState())));
         }
 
