@@ -62,11 +62,7 @@ namespace CentralControl.Tests
 
             foreach (LineCatchArea area in StaticData.LineCatchAreaList.Where(t => t.AreaType == 4))
             {
-                StaticData.CarRealList.Add(new CarRealInfo
-                {
-                    CarNo = "5" + area.Id, LocatorId = area.Id, LocatorArea = area,
-                    LoadingMaterial = new List<CarMaterial> { new CarMaterial { materialNo = "X" } }
-                });
+                Line.Car("5" + area.Id, area, "X");
             }
             Task<JObject> call = Task.Run(() => SendCar("M100000001", "M200000002"));
             Line.Signals(101, 43, 1, 0);
