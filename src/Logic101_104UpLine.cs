@@ -141,9 +141,27 @@ namespace CentralControl.App_Code
 
 
 
+        /// <summary>
+        /// 扫描物料条码验证是否属于某个成品的BOM
+        /// </summary>
+        /// <param name="materialno">物料条码</param>
         public  string CheckMaterialCode(string materialno)
         { 
-            return "";
+            // The material code is taken as CheckProductListByMaterialCode takes it.
+            int maxindex = materialno.IndexOf("#");
+
+            if (!(maxindex > 0))
+            {
+                maxindex = materialno.Length > 10 ? 10 : materialno.Length;
+            }
+            string barcode = materialno.Substring(0, maxindex);
+            bool inbom = StaticData.MaterialBomList.Any(t => t.ChildMaterialNo == barcode);
+
+            ResultJson center_result = new ResultJson();
+            center_result.success = inbom ? 1 : 0;
+            center_result.message = inbom ? "" : "没有匹配到对应的物料BOM";
+            center_result.data = "";
+            return ThriftCommon.JsonHelper.ObjectToJson(center_result);
         }
 
 

@@ -87,6 +87,17 @@ namespace CentralControl.Tests
         }
 
         [Fact]
+        public void CheckBarcodeAnswersWhetherSomeBomHoldsTheCode()
+        {
+            Line.Products();
+            Assert.Equal(1, (int)JObject.Parse(Line.Call(7911, c => c.sendCheckBarcode("M200000002#05")))["success"]);
+            JObject none = JObject.Parse(Line.Call(7911, c => c.sendCheckBarcode("M300000003#05")));
+            Assert.Equal(0, (int)none["success"]);
+            Assert.Equal("没有匹配到对应的物料BOM", (string)none["message"]);
+            Assert.Equal(0, (int)JObject.Parse(Line.Call(7911, c => c.sendCheckBarcode("")))["success"]);
+        }
+
+        [Fact]
         public void CheckServerStateIsOneWithThePlcAndZeroWithout()
         {
             // A read finds the PLC busy now and then (the stations share it), and answers "0" then.
