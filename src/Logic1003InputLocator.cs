@@ -66,8 +66,12 @@ namespace CentralControl.App_Code
 
         public void StartPoint()
         {
-            InputMaterialThread = new Thread(new ThreadStart(MonitorInLocatorPoint));
-            InputMaterialThread.Start();
+            // Without its node the station has no signals to poll, so no thread is started.
+            if (ScanPoint != null)
+            {
+                InputMaterialThread = new Thread(new ThreadStart(MonitorInLocatorPoint));
+                InputMaterialThread.Start();
+            }
         }
 
         /// <summary>

@@ -63,8 +63,12 @@ namespace CentralControl.App_Code
 
         public void StartPoint()
         {
-            InputMaterialThread = new Thread(new ThreadStart(MonitorInLocatorPoint));
-            InputMaterialThread.Start();
+            // Without its node the station has no signals to poll, so no thread is started.
+            if (ScanPoint != null)
+            {
+                InputMaterialThread = new Thread(new ThreadStart(MonitorInLocatorPoint));
+                InputMaterialThread.Start();
+            }
         }
 
         /// <summary>
@@ -115,15 +119,17 @@ namespace CentralControl.App_Code
 
                            if (AarearLocator != null)
                            {
-                               // cari is dereferenced here, so an unknown carrier throws. Nothing
-                               // is written to the PLC in that case, and the next poll tries
-                               // again.
-                               cari.OptDt = DateTime.Now;
-                               cari.LocatorId = AarearLocator.Id;
-                               cari.LocatorArea = AarearLocator;
-                               // The carrier record is saved before the PLC is told to move, so
-                               // the stored area is already set when the carrier leaves.
-                               DBService.ModifyRealCarinfoRecord(cari);
+                               // An unknown carrier has no record to update; it is still sent
+                               // to the area.
+                               if (cari != null)
+                               {
+                                   cari.OptDt = DateTime.Now;
+                                   cari.LocatorId = AarearLocator.Id;
+                                   cari.LocatorArea = AarearLocator;
+                                   // The carrier record is saved before the PLC is told to move,
+                                   // so the stored area is already set when the carrier leaves.
+                                   DBService.ModifyRealCarinfoRecord(cari);
+                               }
                                //通知plc可以动了
                                plcHelper.Write(ScanPoint.PlcSetting4, AarearLocator.AreaNo);
                                plcHelper.Write(ScanPoint.PlcSetting5, 1);

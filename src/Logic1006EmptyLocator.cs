@@ -78,8 +78,12 @@ namespace CentralControl.App_Code
         #region 启动
         public void StartPoint()
         {
-            InputMaterialThread = new Thread(MonitorInLocatorPoint);
-            InputMaterialThread.Start();
+            // Without its node the station has no signals to poll, so no thread is started.
+            if (ScanPoint != null)
+            {
+                InputMaterialThread = new Thread(MonitorInLocatorPoint);
+                InputMaterialThread.Start();
+            }
         }
         #endregion
 
@@ -111,8 +115,8 @@ namespace CentralControl.App_Code
                         // and no handshake yet pending (flag=0, target=0).
                         if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(Readflage) == 0 && Convert.ToInt32(MuPoint) == 0 && Convert.ToInt32(InPoint) == 1 && Convert.ToInt32(OutPoint) == 0 && !IsPlcRead)
                         {
-                            // Car may be null if the number is not in the live cart list. The
-                            // later dereference then throws and is only logged.
+                            // Car may be null if the number is not in the live cart list. Such a
+                            // cart has no record to update, and it is still sent to the zone.
                             CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
 
                             DBService.AddSystemLog(ScanPoint.NodeNo,car);
@@ -131,10 +135,13 @@ namespace CentralControl.App_Code
                             loc = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1" && t.AreaNo == "1").FirstOrDefault();
                             if (loc != null)
                             {
-                                car.OptDt = DateTime.Now;
-                                car.LocatorId = loc.Id;
-                                car.LocatorArea = loc;
-                                DBService.ModifyRealCarinfoRecord(car);
+                                if (car != null)
+                                {
+                                    car.OptDt = DateTime.Now;
+                                    car.LocatorId = loc.Id;
+                                    car.LocatorArea = loc;
+                                    DBService.ModifyRealCarinfoRecord(car);
+                                }
                                 // The zone number is written before the flag so that when the PLC
                                 // sees flag=1 the target is already present.
                                 plcHelper.Write(ScanPoint.PlcSetting4, loc.AreaNo);

@@ -76,8 +76,12 @@ namespace CentralControl.App_Code
         #region 启动
         public void StartPoint()
         {
-            InputMaterialThread = new Thread(MonitorInLocatorPoint);
-            InputMaterialThread.Start();
+            // Without its node the station has no signals to poll, so no thread is started.
+            if (ScanPoint != null)
+            {
+                InputMaterialThread = new Thread(MonitorInLocatorPoint);
+                InputMaterialThread.Start();
+            }
         }
         #endregion
 
@@ -107,12 +111,11 @@ namespace CentralControl.App_Code
                         // pending handshake.
                         if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(Readflage) == 0 && Convert.ToInt32(MuPoint) == 0 && Convert.ToInt32(InPoint) == 1 && Convert.ToInt32(OutPoint) == 0 && !IsPlcRead)
                         {
-                            // If the cart is unknown or has no LocatorArea, the dereferences below
-                            // throw after target 1 and flag 1 have already been written, so the
-                            // station stays flagged until the cart leaves.
+                            // If the cart is unknown or has no LocatorArea, the target below throws
+                            // before anything is written, and the pass is only logged.
                             CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
                             DBService.AddSystemLog(ScanPoint.NodeNo, car);
-                            int MUT = 1;
+                            int MUT = Convert.ToInt32(car.LocatorArea.AreaNo);
                             bool istrue=false;
 
                             plcHelper.Write(ScanPoint.PlcSetting4, MUT);

@@ -76,8 +76,12 @@ namespace CentralControl.App_Code
     /// </summary>
     public void StartPoint()
     {
-      InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
-      InputMaterialThread.Start();
+      // Without its node the station has no signals to poll, so no thread is started.
+      if (ScanPoint != null)
+      {
+        InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
+        InputMaterialThread.Start();
+      }
     }
 
     /// <summary>
@@ -108,11 +112,10 @@ namespace CentralControl.App_Code
               {
                 if (!IsPlcRead)
                 {
-                  // A car number with no matching cart record throws below and the pass is only
-                  // logged.
+                  // A car number with no matching cart record is taken as a cart with no load.
                   var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
                   DBService.AddSystemLog(ScanPoint.NodeNo, carInfo);
-                  if (carInfo.LoadingMaterial.Count <= 0)
+                  if (carInfo == null || carInfo.LoadingMaterial.Count <= 0)
                   {
                     //异常了...
                   }

@@ -73,8 +73,12 @@ namespace CentralControl.App_Code
     /// </summary>
     public void StartPoint()
     {
-      InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
-      InputMaterialThread.Start();
+      // Without its node the station has no signals to poll, so no thread is started.
+      if (ScanPoint != null)
+      {
+        InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
+        InputMaterialThread.Start();
+      }
     }
 
     /// <summary>
@@ -105,7 +109,8 @@ namespace CentralControl.App_Code
                   var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
                   int needloactornodeno = 0;
                   DBService.AddSystemLog(ScanPoint.NodeNo, carInfo);
-                  if (carInfo.LoadingMaterial.Count <= 0)
+                  // A car number with no matching cart record is taken as a cart with no load.
+                  if (carInfo == null || carInfo.LoadingMaterial.Count <= 0)
                   {
                     //异常了...
                   }

@@ -75,8 +75,12 @@ namespace CentralControl.App_Code
         #region 启动
         public void StartPoint()
         {
-            InputMaterialThread = new Thread(MonitorInLocatorPoint);
-            InputMaterialThread.Start();
+            // Without its node the station has no signals to poll, so no thread is started.
+            if (ScanPoint != null)
+            {
+                InputMaterialThread = new Thread(MonitorInLocatorPoint);
+                InputMaterialThread.Start();
+            }
         }
         #endregion
 

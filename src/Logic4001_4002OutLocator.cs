@@ -43,7 +43,7 @@ namespace CentralControl.App_Code
         //找到对接程序扫描站点
         ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == siteno);
         // When the node is missing, ScanPoint stays null and the controller write below throws,
-        // which the catch only logs, so the monitor loop will then fail on every pass.
+        // which the catch only logs, and StartPoint then starts no monitor loop.
         if (ScanPoint != null)
         {
           // With no line catch area the exit is treated as line "1".
@@ -74,8 +74,12 @@ namespace CentralControl.App_Code
     /// </summary>
     public void StartPoint()
     {
-      InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
-      InputMaterialThread.Start();
+      // Without its node the station has no signals to poll, so no thread is started.
+      if (ScanPoint != null)
+      {
+        InputMaterialThread = new System.Threading.Thread(MonitorInLocatorPoint);
+        InputMaterialThread.Start();
+      }
     }
 
     /// <summary>
@@ -96,7 +100,9 @@ namespace CentralControl.App_Code
           var EmptyCarread = plcHelper.Read(ScanPoint.PlcSetting3);
           //出库流程
           //若出库口重复请求，则不分配新的库位地址，且新的可出库箱不生成
-          if (Convert.ToInt32(PointToLoading) == 0 && Convert.ToInt32(carCodePoint) == 0)
+          // A failed read (null, as when the PLC is busy or gone) is not taken for 0: the pass is
+          // skipped, so a pending area is not overwritten with another cart's.
+          if (carCodePoint != null && PointToLoading != null && Convert.ToInt32(PointToLoading) == 0 && Convert.ToInt32(carCodePoint) == 0)
           {
             //找到预设出库车
             var preoffcar =

@@ -113,6 +113,25 @@ namespace CentralControl.Tests
             WaitFor(() => StaticData.plcHelper.Read(StaticData.NodeSettingList[0].PlcSetting1) != null, 45);
         }
 
+        /// <summary>
+        /// What the PLC stand-in printed while action ran: a line for each write it received.
+        /// </summary>
+        public static string Writes(Action action)
+        {
+            System.IO.TextWriter console = Console.Out;
+            System.IO.StringWriter printed = new System.IO.StringWriter();
+            Console.SetOut(printed);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return printed.ToString();
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);

@@ -58,7 +58,10 @@ namespace CentralControl.Tests
         {
             Line.ClearCars();
             Line.Car("15", Line.Area("12"), "P100");
-            Line.Handshake(2003, 15, 12);
+            Assert.DoesNotContain("WRITE 2003 6 0001", Line.Writes(() => Line.Handshake(2003, 15, 12)));
+            // A cart with no area of its own is given no target at all.
+            Line.Car("26", null, "P100");
+            Line.NoAnswer(2003, 26);
         }
 
         [Fact]
@@ -89,6 +92,23 @@ namespace CentralControl.Tests
         }
 
         [Fact]
+        public void StationsWithAnUnknownNodeStartWithoutEndingTheProgram()
+        {
+            // Before, each of these threads died on its first pass and took the test host with it.
+            new Logic1003InputLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic1005EmptyLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic1006EmptyLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic2003BackLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic2004_2009_2010_2011UpLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic2006_2005UpLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic2008MiddleLocator(StaticData.plcHelper, "9999").StartPoint();
+            new Logic4001_4002OutLocator(StaticData.plcHelper, "9999").StartPoint();
+            Thread.Sleep(1000);
+            Line.ClearCars();
+            Line.Handshake(2008, 27, 2009);
+        }
+
+        [Fact]
         public void Middle2008SendsEveryCartTo2009()
         {
             Line.ClearCars();
@@ -113,9 +133,16 @@ namespace CentralControl.Tests
             Assert.Equal("22", saved.CarCode);
             Assert.Equal(1, saved.Number);
 
+            // While the area is pending, reads that fail (the PLC gone) do not free the exit.
+            CarRealInfo second = Line.Car("21", Line.Area("11"), "P100");
+            Line.PlcGone(() => Thread.Sleep(4500));
+            Assert.Equal(0, second.IsOutLocator);
+            Assert.Equal(12, Line.Word(4001, 0));
+
             Line.SetWord(4001, 2, 1);
             Line.WaitFor(() => Line.Word(4001, 0) == 0);
             Line.SetWord(4001, 2, 0);
+            Line.WaitFor(() => Line.Word(4001, 0) == 11);
         }
 
         [Fact]
