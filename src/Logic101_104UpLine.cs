@@ -111,9 +111,8 @@ namespace CentralControl.App_Code
                     }
                 }
                 catch (Exception ex) {
-                    // Any failure, including a conversion error, is logged as the client not
-                    // running; the loop keeps polling.
-                    loger.Log("客户端未启动thrift" + node.NodeDesc);
+                    // Any failure is logged with its message; the loop keeps polling.
+                    loger.Log("客户端未启动thrift" + node.NodeDesc + ":" + ex.Message);
                 }
              
                 Thread.Sleep(2000);
@@ -315,9 +314,10 @@ namespace CentralControl.App_Code
                         return ThriftCommon.JsonHelper.ObjectToJson(center_result);
                     }
 
-                    // Polls once a second with no timeout. This Thrift call does not return until
-                    // the controller raises plc3 or an exception occurs.
-                    while (true)
+                    // Polls once a second. This Thrift call returns when the controller raises
+                    // plc3, an exception occurs or the SendCarTimeout setting (seconds) runs out.
+                    DateTime deadline = DateTime.Now.AddSeconds(Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["SendCarTimeout"]));
+                    while (DateTime.Now < deadline)
                     {
                         object plc1 = plcHelper.Read(ScanPoint.PlcSetting1);
                         string carno = CommonFunc.Common.getCarNoByPlcPoint(plc1);
@@ -465,6 +465,15 @@ namespace CentralControl.App_Code
                         }
                         Thread.Sleep(1000);
                     }
+                    // Timed out: a target already written for the cart is taken back, and the
+                    // station takes the next request.
+                    plcHelper.Write(ScanPoint.PlcSetting4, 0);
+                    plcHelper.Write(ScanPoint.PlcSetting5, 0);
+                    IsRuning = false;
+                    center_result.success = 0;
+                    center_result.message = "等待plc反馈超时";
+                    center_result.data = "";
+                    return ThriftCommon.JsonHelper.ObjectToJson(center_result);
                 }
                 catch (Exception ex)
                 {

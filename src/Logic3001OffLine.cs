@@ -120,12 +120,12 @@ namespace CentralControl.App_Code
                 {
                     //1. 判断料箱条码是否读取成功
                     var MaterialCodeResult = plcHelper.Read(BoxOutPoint.PlcSetting1);
-                    string tmpcode = MaterialCodeResult.ToString();
+                    string tmpcode = Convert.ToString(MaterialCodeResult).PadRight(87, '\0');
 
                     // The scanner result is read as a fixed-layout string: its code starts at
-                    // offset 63. A string shorter than 69 characters throws, and the exception
-                    // skips the cart handling for that cycle.
-                    if (tmpcode.Substring(63, 6).ToUpper()=="NOREAD")
+                    // offset 63. A failed read, a string too short for the code or an empty code
+                    // counts as no box, and the cart handling below goes on.
+                    if (tmpcode.Substring(63, 9).Trim('\0') == "" || tmpcode.Substring(63, 6).ToUpper()=="NOREAD")
                     {
                     }
                     else
@@ -197,11 +197,16 @@ namespace CentralControl.App_Code
                                 // removed, so it stays in the list and the database.
                                 if (car.OffMaterialId > 0)
                                 {
-                                    OffLineMaterialList off = StaticData.OffMaterialList.FirstOrDefault(t => t.Id == car.OffMaterialId);
-                                    if (off != null)
+                                    // The list is shared with the Thrift callback, so it is read
+                                    // under the same lock.
+                                    lock (StaticData.offMaterialCarLock)
                                     {
-                                        off.IsDeleted = 1;
-                                        DBService.UpdateOffLineMaterialList(off);
+                                        OffLineMaterialList off = StaticData.OffMaterialList.FirstOrDefault(t => t.Id == car.OffMaterialId);
+                                        if (off != null)
+                                        {
+                                            off.IsDeleted = 1;
+                                            DBService.UpdateOffLineMaterialList(off);
+                                        }
                                     }
                                 }
 

@@ -136,11 +136,15 @@ namespace CentralControl.App_Code
                         return "库区内有不同型号物料";
                     }
                 }
+                // A material that is not in MateriaList is refused before the slot is changed.
+                var material = StaticData.MateriaList.Where(t=>t.MaterialNo == materialo).FirstOrDefault();
+                if (material == null)
+                {
+                    return "未匹配到物料";
+                }
                 //设置库位的物料编号
                 locator.MaterialNo = materialo;
-                // Throws if materialo is not in MateriaList; the exception escapes past the lock
-                // to the caller.
-                locator.MaterialNm = StaticData.MateriaList.Where(t=>t.MaterialNo == materialo).FirstOrDefault().MaterialNm;
+                locator.MaterialNm = material.MaterialNm;
                 // The in-memory slot is updated before the database write, so a failed write
                 // leaves memory and database out of step.
                 DBService.SetLocatorMaterial(locatorid, materialo, locator.MaterialNm);
@@ -152,9 +156,13 @@ namespace CentralControl.App_Code
         /* -- 管理员修改小车当前状态 -- */
         private string SetCarinfo(string carno, string materialno, string materialdesc,string locatorid,string outlocatorstate,string opdt)
         {
-            // Throws if carno is not found; locatorid and outlocatorstate must be integer strings,
+            // An unknown carno is refused; locatorid and outlocatorstate must be integer strings,
             // or Convert throws.
             var cardto = StaticData.CarRealList.FirstOrDefault(t => t.CarNo == carno);
+            if (cardto == null)
+            {
+                return "未匹配到小车";
+            }
             // Edits are refused once a car is leaving its slot (IsOutLocator == 1).
             if (cardto.IsOutLocator != 1) //未出库，方可修改
             {

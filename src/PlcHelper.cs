@@ -72,14 +72,14 @@ namespace CentralControl.App_Code
                     }
                     string[] strArray = data.PlcAddress.Split('.');
 
-                    // A DB prefix that does not parse leaves DBNumber at 0 rather than failing.
+                    // A DB prefix that does not parse fails the read, logged below.
                     DBNumber = 0;
                     try
                     {
                         DBNumber = Convert.ToInt32(strArray[0].Replace("DB", ""));
                     }
                     catch (Exception ex)
-                    { }
+                    { throw; }
                     int StartAddress = 0;
 
                     if (data.PlcDataType == (int)PlcTypeEum.DBW)

@@ -83,12 +83,12 @@ namespace CentralControl.App_Code
                 if (currentLocatorCarList.Count() > 0 && currentLocatorCarList.Count() < areael.MaxNumber)  //库位有车了
                 {
                     var currentLastCar = currentLocatorCarList.OrderBy(t => t.OptDt).LastOrDefault();//库位上最后一辆车
-                    // Equal counts plus every listed material matching means the same load; e.g.
-                    // loads {A,B} and {B,A} match, {A,A} and {A,B} also match.
+                    // The same materials, each as many times, means the same load; e.g. loads
+                    // {A,B} and {B,A} match, {A,A} and {A,B} do not.
                     if (currentLastCar.LoadingMaterial.Count == car.LoadingMaterial.Count)
                     {
-                        int matchCount = currentLastCar.LoadingMaterial.Count(t => materilnos.Contains(t.materialNo));
-                        if(matchCount == materilnos.Length)
+                        var lastmaterilnos = currentLastCar.LoadingMaterial.Select(t => t.materialNo).OrderBy(t => t);
+                        if(lastmaterilnos.SequenceEqual(materilnos.OrderBy(t => t)))
                         {
                             retresult = areael; //工位的位置
                             return retresult;

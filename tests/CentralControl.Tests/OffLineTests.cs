@@ -50,6 +50,8 @@ namespace CentralControl.Tests
             DBService.AddCarMaterial(car.LoadingMaterial[0]);
             Line.WaitFor(() => StaticData.OffMaterialList.Any(t => t.Id == request.Id));
             StaticData.CarRealList.Add(car);
+            // The box scanner's word is empty: no box, and the cart is still handled.
+            Line.SetText(3002, 65, "");
 
             Line.Signals(3001, 62, 1, 0);
             Thread.Sleep(2500);
@@ -67,6 +69,7 @@ namespace CentralControl.Tests
             Line.Signals(3001, 61, 1, 1);
             Line.WaitFor(() => Line.Word(3001, 6) == 0 && Line.Word(3001, 8) == 0);
             Line.Signals(3001, 0, 0, 0);
+            Line.SetText(3002, 65, "NOREAD");
         }
 
         [Fact]

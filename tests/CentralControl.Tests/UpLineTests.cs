@@ -28,6 +28,8 @@ namespace CentralControl.Tests
         {
             Line.ClearCars();
             Line.Products();
+            // Area 11's last cart carries M100000001 twice: not the same load.
+            Line.Car("40", Line.Area("11"), "100000001").LoadingMaterial.Add(new CarMaterial { materialNo = "M100000001" });
             Task<JObject> call = Task.Run(() => SendCar("M100000001#01", "M200000002#02"));
             Line.WaitFor(() => Line.Sql("select count(*) from carmaterial where materialbarno = 'M200000002#02'") as long? == 1);
             Assert.Equal("正在发车中,等待plc反馈中", (string)SendCar("M100000001#03")["message"]);
@@ -39,10 +41,10 @@ namespace CentralControl.Tests
             Line.Signals(101, 0, 0, 0);
 
             Assert.Equal(1, (int)answer["success"]);
-            Assert.Equal("发车完成,发往[11]库位", (string)answer["message"]);
+            Assert.Equal("发车完成,发往[12]库位", (string)answer["message"]);
             Assert.Equal(0, Line.Word(101, 6) + Line.Word(101, 8));
             CarRealInfo car = StaticData.CarRealList.Single(t => t.CarNo == "41");
-            Assert.Equal("11", car.ProLocatorArea.AreaNo);
+            Assert.Equal("12", car.ProLocatorArea.AreaNo);
             Assert.Equal(new[] { "M100000001", "M200000002" }, car.LoadingMaterial.Select(t => t.materialNo));
             Assert.Equal("P100", car.LoadingProduct.Single().productNo);
             CarRealInfo saved = DBService.GetCarRealList(StaticData.LineCatchAreaList).Single(t => t.CarNo == "41");
@@ -56,6 +58,10 @@ namespace CentralControl.Tests
         {
             Line.ClearCars();
             Line.Products();
+            // No cart comes: the answer after SendCarTimeout (10 s here), and the station is free.
+            Task<JObject> waiting = Task.Run(() => SendCar("M100000001", "M200000002"));
+            Assert.True(waiting.Wait(30000));
+            Assert.Equal("等待plc反馈超时", (string)waiting.Result["message"]);
             Assert.Equal("上件物料列表为空", (string)SendCar()["message"]);
             Assert.Equal("没有匹配到对应的物料BOM", (string)SendCar("M100000001", "M200000002", "M300000003")["message"]);
             Assert.Equal("没有匹配到对应的物料BOM", (string)SendCar("M100000001", "M300000003")["message"]);
