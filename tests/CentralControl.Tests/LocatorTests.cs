@@ -58,6 +58,7 @@ namespace CentralControl.Tests
         {
             Line.ClearCars();
             Line.Car("15", Line.Area("12"), "P100");
+            // The PLC is shown the cart's own area only, never a placeholder 1 before it.
             Assert.DoesNotContain("WRITE 2003 6 0001", Line.Writes(() => Line.Handshake(2003, 15, 12)));
             // A cart with no area of its own is given no target at all.
             Line.Car("26", null, "P100");
