@@ -12,6 +12,8 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 
+# A server that was killed leaves its socket's lock file, and the next start fails on it.
+if pg_lsclusters -h | grep -q down; then rm -f /var/run/postgresql/.s.PGSQL.*.lock; fi
 service postgresql start >/dev/null
 until pg_isready -q -h 127.0.0.1; do sleep 1; done
 
