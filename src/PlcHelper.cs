@@ -45,7 +45,7 @@ namespace CentralControl.App_Code
                 }
                 else return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -73,19 +73,13 @@ namespace CentralControl.App_Code
                     string[] strArray = data.PlcAddress.Split('.');
 
                     // A DB prefix that does not parse fails the read, logged below.
-                    DBNumber = 0;
-                    try
-                    {
-                        DBNumber = Convert.ToInt32(strArray[0].Replace("DB", ""));
-                    }
-                    catch (Exception ex)
-                    { throw; }
+                    DBNumber = Convert.ToInt32(strArray[0].Replace("DB", ""));
                     int StartAddress = 0;
 
                     if (data.PlcDataType == (int)PlcTypeEum.DBW)
                     {
                         StartAddress = Convert.ToInt32(strArray[1].Replace("DBW", ""));
-                        Size = Convert.ToInt32(data.PlcValueLength);
+                        Size = data.PlcValueLength;
                         lock (plcLock)
                         {
                             byte[] readbuffer = new byte[65536];
@@ -102,7 +96,7 @@ namespace CentralControl.App_Code
                         {
                             res = "";
                             StartAddress = Convert.ToInt32(strArray[1].Replace("DBB", ""));
-                            Size = Convert.ToInt32(data.PlcValueLength);
+                            Size = data.PlcValueLength;
                             // PlcValueLength bytes are read into a buffer of at least 13. The
                             // string is built from byte 2 to the end, which skips what appear to
                             // be the two S7 string header bytes.
@@ -114,27 +108,27 @@ namespace CentralControl.App_Code
                                 {
                                     if (msg != null && msg.Count() > 12)
                                     {
-                                        res += ((char)(int.Parse(msg[2].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[3].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[4].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[5].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[6].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[7].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[8].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[9].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[10].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[11].ToString()))).ToString();
-                                        res += ((char)(int.Parse(msg[12].ToString()))).ToString();
+                                        res += ((char)msg[2]).ToString();
+                                        res += ((char)msg[3]).ToString();
+                                        res += ((char)msg[4]).ToString();
+                                        res += ((char)msg[5]).ToString();
+                                        res += ((char)msg[6]).ToString();
+                                        res += ((char)msg[7]).ToString();
+                                        res += ((char)msg[8]).ToString();
+                                        res += ((char)msg[9]).ToString();
+                                        res += ((char)msg[10]).ToString();
+                                        res += ((char)msg[11]).ToString();
+                                        res += ((char)msg[12]).ToString();
                                         for (int i = 13; i < msg.Length; i++)
                                         {
-                                            res += ((char)(int.Parse(msg[i].ToString()))).ToString();
+                                            res += ((char)msg[i]).ToString();
                                         }
                                     }
                                     else {
                                         return null;
                                     }
                                 }
-                                catch (Exception ex) {
+                                catch (Exception) {
                                     return null;
                                 }
                                 return res;
@@ -149,7 +143,7 @@ namespace CentralControl.App_Code
                         StartAddress = Convert.ToInt32(strArray[1].Replace("DBX", ""));
                         // The address must have three parts, "DBn.DBXm.b", with the bit index b
                         // from 0 to 7.
-                        int lenth = Convert.ToInt32(strArray[2]);
+                        int bit = Convert.ToInt32(strArray[2]);
                         lock (plcLock)
                         {
                             byte[] msg = new byte[8];
@@ -158,40 +152,39 @@ namespace CentralControl.App_Code
                             if (Result == 0)
                             {
 
-                                int A = Convert.ToInt32(msg[0]);
                                 // With an 8-character MSB-first binary string, bit b is the
                                 // character at 7-b. Example: byte 5 is "00000101", so bit 0 is "1"
                                 // and bit 1 is "0". A bit outside 0 to 7 returns null.
-                                string strB = Convert.ToString(Convert.ToInt32(A), 2).PadLeft(8, '0');
-                                if (int.Parse(strArray[2]) == 0)
+                                string strB = Convert.ToString(msg[0], 2).PadLeft(8, '0');
+                                if (bit == 0)
                                 {
                                     return strB.Substring(7, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 1)
+                                else if (bit == 1)
                                 {
                                     return strB.Substring(6, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 2)
+                                else if (bit == 2)
                                 {
                                     return strB.Substring(5, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 3)
+                                else if (bit == 3)
                                 {
                                     return strB.Substring(4, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 4)
+                                else if (bit == 4)
                                 {
                                     return strB.Substring(3, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 5)
+                                else if (bit == 5)
                                 {
                                     return strB.Substring(2, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 6)
+                                else if (bit == 6)
                                 {
                                     return strB.Substring(1, 1);
                                 }
-                                else if (int.Parse(strArray[2]) == 7)
+                                else if (bit == 7)
                                 {
                                     return strB.Substring(0, 1);
                                 }
@@ -234,7 +227,7 @@ namespace CentralControl.App_Code
                     string[] strArray = data.PlcAddress.Split('.');
                     DBNumber = Convert.ToInt32(strArray[0].Replace("DB", ""));
 
-                    Size = Convert.ToInt32(data.PlcValueLength);
+                    Size = data.PlcValueLength;
                     lock (plcLock)
                     {
                         byte[] arr = new byte[65536];
@@ -245,7 +238,6 @@ namespace CentralControl.App_Code
 
                         int writestartaddress = Convert.ToInt32(strArray[1].Replace("DBW", ""));
                         Result = Client.DBWrite(DBNumber, writestartaddress, Size, arr);
-                        arr = null;
                         if (Result == 0)
                         {
                             return true;
