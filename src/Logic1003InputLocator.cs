@@ -49,8 +49,6 @@ namespace CentralControl.App_Code
 
                 plcHelper = plc;
 
-                var dt = plcHelper.Read(ScanPoint.PlcSetting5);
-
                 // Clears both output signals at startup, so the idle check in the loop
                 // (PlcSetting4 == 0 and PlcSetting5 == 0) can pass on the first arrival.
                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
@@ -103,7 +101,7 @@ namespace CentralControl.App_Code
                         {
                             // cari may be null if the carrier is not in CarRealList, and it is
                             // passed on as is.
-                            var cari = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            var cari = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
 
                             DBService.AddSystemLog(ScanPoint.NodeNo, cari);
                             //通知plc可以动了

@@ -46,8 +46,6 @@ namespace CentralControl.App_Code
 
                 plcHelper = plc;
 
-                var dt = plcHelper.Read(ScanPoint.PlcSetting5);
-
                 // Clears both output signals at startup, so the first arrival can meet the idle
                 // condition.
                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
@@ -96,7 +94,7 @@ namespace CentralControl.App_Code
                         if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(plcWrite2) == 0 && Convert.ToInt32(plcWrite1) == 0 &&
                             Convert.ToInt32(plcLocator) == 1 && Convert.ToInt32(plcNo) == 0 && !IsPlcRead)
                         {
-                            var cari = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            var cari = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
 
                             DBService.AddSystemLog(ScanPoint.NodeNo, cari);
 

@@ -62,7 +62,6 @@ namespace CentralControl.App_Code
                 }
 
                 plcHelper = plc;
-                var readFlag = plcHelper.Read(ScanPoint.PlcSetting5);
                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
                 plcHelper.Write(ScanPoint.PlcSetting5, 0);
             }
@@ -117,22 +116,12 @@ namespace CentralControl.App_Code
                         {
                             // Car may be null if the number is not in the live cart list. Such a
                             // cart has no record to update, and it is still sent to the zone.
-                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
 
                             DBService.AddSystemLog(ScanPoint.NodeNo,car);
 
-                            // These occupancy counts per line are computed, but the shown code
-                            // routes only by the fixed zone below.
-                            var ids1 = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1").Select(t=>t.Id).ToArray();
-                            var ids2 = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "2").Select(t => t.Id).ToArray();
-
-                            Int32 jiaqupandingid1 = StaticData.CarRealList.Count(t => ids1.Contains(t.LocatorId));
-                            Int32 jiaqupandingid2 = StaticData.CarRealList.Count(t => ids2.Contains(t.LocatorId));
-                            LineCatchArea loc = null;
-                            Boolean isover = true;
-                            // Always targets area type 5, line "1", area "1", whatever the counts
-                            // above are.
-                            loc = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1" && t.AreaNo == "1").FirstOrDefault();
+                            // Always targets area type 5, line "1", area "1".
+                            LineCatchArea loc = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1" && t.AreaNo == "1").FirstOrDefault();
                             if (loc != null)
                             {
                                 if (car != null)

@@ -94,17 +94,14 @@ namespace CentralControl.App_Code
                         // A new connection is opened and disposed on each push, so a client
                         // restart needs no reconnect logic.
                         using (Thrift.Transport.TTransport transport = new Thrift.Transport.Client.TSocketTransport(
-                            node.LocalThriftip, Convert.ToInt32(node.LocalThriftport), false, new Thrift.TConfiguration()))
+                            node.LocalThriftip, node.LocalThriftport, false, new Thrift.TConfiguration()))
                         {
                             using (Thrift.Protocol.TProtocol protocol = new Thrift.Protocol.TBinaryProtocol(transport))
                             {
                                 ThriftService.Client client = new
                                ThriftService.Client(protocol);
                                 transport.OpenAsync().Wait();
-                                string result = client.GetReceiveCarNo(carno.ToString()).Result;
-                                if (result == "")
-                                { 
-                                }
+                                client.GetReceiveCarNo(carno).Wait();
                             }
 
                         } 
@@ -201,9 +198,7 @@ namespace CentralControl.App_Code
             center_result.success = 1;
             center_result.message = "";
             center_result.data = ThriftCommon.JsonHelper.ObjectToJson(productlist);
-            string result = "";
-            result = ThriftCommon.JsonHelper.ObjectToJson(center_result);
-            return result;
+            return ThriftCommon.JsonHelper.ObjectToJson(center_result);
         }
 
 
@@ -496,7 +491,7 @@ namespace CentralControl.App_Code
             loger = null;
             carlistData = null;
             center_result.success = 0;
-            center_result.message = "正在发车中,等待plc反馈中"; ;
+            center_result.message = "正在发车中,等待plc反馈中";
             center_result.data = "";
             return ThriftCommon.JsonHelper.ObjectToJson(center_result);
 

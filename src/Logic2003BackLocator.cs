@@ -60,7 +60,6 @@ namespace CentralControl.App_Code
                     log.Log("创建线体,未找到扫描点位");
                 }
                 plcHelper = plc;
-                var readFlag = plcHelper.Read(ScanPoint.PlcSetting5);
                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
                 plcHelper.Write(ScanPoint.PlcSetting5, 0);
             }
@@ -113,10 +112,9 @@ namespace CentralControl.App_Code
                         {
                             // If the cart is unknown or has no LocatorArea, the target below throws
                             // before anything is written, and the pass is only logged.
-                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
                             DBService.AddSystemLog(ScanPoint.NodeNo, car);
                             int MUT = Convert.ToInt32(car.LocatorArea.AreaNo);
-                            bool istrue=false;
 
                             plcHelper.Write(ScanPoint.PlcSetting4, MUT);
                             plcHelper.Write(ScanPoint.PlcSetting5, 1);

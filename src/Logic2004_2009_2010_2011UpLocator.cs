@@ -53,11 +53,9 @@ namespace CentralControl.App_Code
           var logger = new Logger();
           logger.Log("创建线体,未找到扫描点位");
         }
-        LineNo = LineNo;
         plcHelper = plc;
         // Clearing PlcSetting4 and PlcSetting5 at startup drops any handshake left from a previous
         // run, so an arriving cart starts a fresh request.
-        var isLoading = plcHelper.Read(ScanPoint.PlcSetting5);
         //清除上一次上报 加载完成 T动作
         plcHelper.Write(ScanPoint.PlcSetting4, 0);
         plcHelper.Write(ScanPoint.PlcSetting5, 0);
@@ -113,7 +111,7 @@ namespace CentralControl.App_Code
                 if (!IsPlcRead)
                 {
                   // A car number with no matching cart record is taken as a cart with no load.
-                  var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                  var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
                   DBService.AddSystemLog(ScanPoint.NodeNo, carInfo);
                   if (carInfo == null || carInfo.LoadingMaterial.Count <= 0)
                   {

@@ -50,9 +50,7 @@ namespace CentralControl.App_Code
           var logger = new Logger();
           logger.Log("创建线体,未找到扫描点位");
         }
-        LineNo = LineNo;
         plcHelper = plc;
-        var isLoading = plcHelper.Read(ScanPoint.PlcSetting5);
         //清除上一次上报 加载完成 T动作
         plcHelper.Write(ScanPoint.PlcSetting4, 0);
         // Resets the request and flag signals so a stale handshake from before startup is not
@@ -106,7 +104,7 @@ namespace CentralControl.App_Code
               {
                 if (!IsPlcRead)
                 {
-                  var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                  var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
                   int needloactornodeno = 0;
                   DBService.AddSystemLog(ScanPoint.NodeNo, carInfo);
                   // A car number with no matching cart record is taken as a cart with no load.
@@ -158,7 +156,7 @@ namespace CentralControl.App_Code
               }
               else if (Convert.ToInt32(scanStatus) == 1 && Convert.ToInt32(SLOCRed) == 1)
               {
-                var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                var carInfo = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
                 if (carInfo != null)
                 {
                   //移除该小车
@@ -172,7 +170,7 @@ namespace CentralControl.App_Code
                   carInfo.CurrNodeSetting = ScanPoint;
 
                   DBService.AddCarHistoryRecord(carInfo);
-                  ScanPoint.CarNo = carno.ToString();
+                  ScanPoint.CarNo = carno;
 
                   //到达离线线上件点时作废原有的出库流程
                   carInfo.IsProOutLocator = 0;

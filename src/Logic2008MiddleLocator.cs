@@ -59,7 +59,6 @@ namespace CentralControl.App_Code
                     log.Log("创建线体,未找到扫描点位");
                 }
                 plcHelper = plc;
-                var readFlag = plcHelper.Read(ScanPoint.PlcSetting5);
                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
                 plcHelper.Write(ScanPoint.PlcSetting5, 0);
             }
@@ -110,7 +109,7 @@ namespace CentralControl.App_Code
                         // no pending handshake (flag=0, target=0).
                         if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(Readflage) == 0 && Convert.ToInt32(MuPoint) == 0 && Convert.ToInt32(InPoint) == 1 && Convert.ToInt32(OutPoint) == 0 && !IsPlcRead)
                         {
-                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
 
                             // Fixed destination for every cart passing this point.
                             int  MUT = 2009;

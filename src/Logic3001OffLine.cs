@@ -174,8 +174,7 @@ namespace CentralControl.App_Code
                             Convert.ToInt32(MuPoint) == 0 && Convert.ToInt32(InPoint) == 1
                             && Convert.ToInt32(OutPoint) == 0 && Convert.ToInt32(carno) > 0)
                         {
-                            string carNo = carno.ToString();
-                            CarRealInfo car = StaticData.CarRealList.FirstOrDefault(t => t.CarNo == carNo);
+                            CarRealInfo car = StaticData.CarRealList.FirstOrDefault(t => t.CarNo == carno);
                             if (car != null)
                             {
                                 //原RFID卡要解除绑定
@@ -232,7 +231,7 @@ namespace CentralControl.App_Code
                         }
                         else if (Convert.ToInt32(carno) > 0 && Convert.ToInt32(OutPoint) == 1 && Convert.ToInt32(Readflage) == 1)
                         {
-                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno.ToString()).FirstOrDefault();
+                            CarRealInfo car = StaticData.CarRealList.Where(t => t.CarNo == carno).FirstOrDefault();
                             if (car != null)
                             {
                                 plcHelper.Write(ScanPoint.PlcSetting4, 0);
@@ -257,9 +256,8 @@ namespace CentralControl.App_Code
         private void StartScanThriftLogic(object thriftpoint)
         {
             Int32 localpoint = Convert.ToInt32(thriftpoint);
-            string locallinenostr = LineNo;
             ThriftServiceImp thriftimp = new ThriftServiceImp();
-            thriftimp.SendOutLocatorBarcodeEvent += new ThriftServiceImp.deleteSendOutLocatorBarcode(ScanOutLocatorBarCode);
+            thriftimp.SendOutLocatorBarcodeEvent += ScanOutLocatorBarCode;
             ThriftCommon tc = new ThriftCommon();
             tc.Start(thriftimp, localpoint);
         }
@@ -302,8 +300,7 @@ namespace CentralControl.App_Code
                 }
             }
 
-            string returnstr = "";
-            return returnstr;
+            return "";
         }
         #endregion
     }

@@ -28,7 +28,7 @@ namespace CentralControl.App_Code
     private NodeSetting emptyCarLocatorPoint { get; set; }
 
     /// <summary>
-    /// Not read by the code shown.
+    /// Never read.
     /// </summary>
     private bool outLocatorlock = true;
 
@@ -54,7 +54,6 @@ namespace CentralControl.App_Code
           var logger = new Logger();
           logger.Log("创建线体,未找到扫描点位");
         }
-        LineNo = LineNo;
         plcHelper = plc;
 
         //出库箱体指定去向到达 清0
@@ -94,10 +93,9 @@ namespace CentralControl.App_Code
         try
         {
           // PlcSetting1 holds the destination area written to the controller, PlcSetting2 the
-          // loading signal and PlcSetting3 is read but not used.
+          // loading signal.
           var carCodePoint = plcHelper.Read(ScanPoint.PlcSetting1);
           var PointToLoading = plcHelper.Read(ScanPoint.PlcSetting2);
-          var EmptyCarread = plcHelper.Read(ScanPoint.PlcSetting3);
           //出库流程
           //若出库口重复请求，则不分配新的库位地址，且新的可出库箱不生成
           // A failed read (null, as when the PLC is busy or gone) is not taken for 0: the pass is
@@ -139,7 +137,6 @@ namespace CentralControl.App_Code
                 {
                   logger.Log("当前扫描物料码:" + offmaterialnew.MaterialNo + "  " + offmaterialnew.MaterialDes + "  " +
                              offmaterialnew.ProductBarNo);
-                  CarRealInfo minCar = null;
                   //预抢占出库小车
                   lock (StaticData.OutLocatorCarLock)
                   {
@@ -181,8 +178,7 @@ namespace CentralControl.App_Code
                       preoffcar.HadNumber -= 1;
                       DBService.UpdateOffLineMaterialList(offmaterialnew);
                     }
-                    // minCar is never assigned, so this branch runs whenever no cart was reserved.
-                    if (minCar == null&& preoffcar == null)
+                    if (preoffcar == null)
                     {
                       logger.Log("[" + LineNo + "]号库区没有匹配到响应的库区物料信息" + offmaterialnew.MaterialNo + "  " +
                                  offmaterialnew.MaterialDes + "  " +

@@ -41,8 +41,7 @@ namespace CentralControl.App_Code
                 /* -- 首次启动 plc通讯，读取下料口
                  *    放入到放到车辆人物管理里 running
                  */
-                Logic101_104UpLine logicLine1 = new Logic101_104UpLine(StaticData.plcHelper, "101");
-                logicLine1.StartPoint();
+                new Logic101_104UpLine(StaticData.plcHelper, "101").StartPoint();
                 new Logic1003InputLocator(StaticData.plcHelper, "1003").StartPoint();
                 new Logic1005EmptyLocator(StaticData.plcHelper, "1005").StartPoint();
                 new Logic1006EmptyLocator(StaticData.plcHelper, "1006").StartPoint();

@@ -70,7 +70,6 @@ namespace CentralControl.App_Code
         /* -- 条件过滤质量好的入库库位 -- */
         public static LineCatchArea getCarInputLocator(string lineno, CarRealInfo car)
         {
-            LineCatchArea retresult = null;
             var orderlocator = LineCatchAreaList.Where(t=>t.AreaType == (int)LineAreaType.进工位);//有序投放的位置
             string[] materilnos = car.LoadingMaterial.Select(t=>t.materialNo).ToArray();
             LineCatchArea emptyInCatchAreaEl = null; //空库位
@@ -90,8 +89,7 @@ namespace CentralControl.App_Code
                         var lastmaterilnos = currentLastCar.LoadingMaterial.Select(t => t.materialNo).OrderBy(t => t);
                         if(lastmaterilnos.SequenceEqual(materilnos.OrderBy(t => t)))
                         {
-                            retresult = areael; //工位的位置
-                            return retresult;
+                            return areael; //工位的位置
                         }
                     }
 
@@ -102,11 +100,7 @@ namespace CentralControl.App_Code
                     emptyInCatchAreaEl = areael;
                 }
             }
-            if (retresult == null && emptyInCatchAreaEl != null)
-            {
-                retresult = emptyInCatchAreaEl;
-            }
-            return retresult;
+            return emptyInCatchAreaEl;
         }
     }
 }
