@@ -10,19 +10,19 @@ namespace PELDEREL.Thrift
     /// </summary>
     public class ThriftServiceImp : ThriftService.IAsync
     {
-        public delegate string deletesendCarMaterialList(List<string> carlist, string order_code);
-        public delegate string deleteSendCheckServerState();
-        public delegate string deletesendCheckBarcode(string materialno);
-        public delegate string deletesendMaterialList(List<string> materialnolist);
-        public delegate string deleteSendOutLocatorBarcode(string barcode);
-        public delegate string deleteGetReceiveCarNo(string carno);
+        public delegate string SendCarMaterialListHandler(List<string> carlist, string order_code);
+        public delegate string SendCheckServerStateHandler();
+        public delegate string SendCheckBarcodeHandler(string materialno);
+        public delegate string SendMaterialListHandler(List<string> materialnolist);
+        public delegate string SendOutLocatorBarcodeHandler(string barcode);
+        public delegate string GetReceiveCarNoHandler(string carno);
 
-        public event deletesendCarMaterialList sendCarMaterialListEvent;
-        public event deleteSendCheckServerState SendCheckServerStateEvent;
-        public event deletesendCheckBarcode sendCheckBarcodeEvent;
-        public event deletesendMaterialList sendMaterialListEvent;
-        public event deleteSendOutLocatorBarcode SendOutLocatorBarcodeEvent;
-        public event deleteGetReceiveCarNo GetReceiveCarNoEvent;
+        public event SendCarMaterialListHandler sendCarMaterialListEvent;
+        public event SendCheckServerStateHandler SendCheckServerStateEvent;
+        public event SendCheckBarcodeHandler sendCheckBarcodeEvent;
+        public event SendMaterialListHandler sendMaterialListEvent;
+        public event SendOutLocatorBarcodeHandler SendOutLocatorBarcodeEvent;
+        public event GetReceiveCarNoHandler GetReceiveCarNoEvent;
 
         public Task<string> sendCarMaterialList(List<string> carlist, string order_code, CancellationToken cancellationToken = default)
         {
