@@ -27,7 +27,7 @@ namespace CentralControl.App_Code
         private Thread UpMaterialThriftThread;
          
         private bool IsPlcRead { get; set; }
-        private int Thriftpoint { get; set; }
+        private int ThriftPort { get; set; }
         private bool IsRuning { get; set; }
 
         private PlcHelper plcHelper;
@@ -35,7 +35,7 @@ namespace CentralControl.App_Code
         /// Keeps the PLC and the station's node; the line is the node's area's, else "1".
         /// </summary>
         public Logic101_104UpLine(PlcHelper plc, string nodeno) {
-            Thriftpoint = 7911;
+            ThriftPort = 7911;
             plcHelper = plc;
             ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == nodeno);
             LineNo = ScanPoint != null && ScanPoint.LineCatchArea != null ? ScanPoint.LineCatchArea.LineNo : "1";
@@ -46,11 +46,11 @@ namespace CentralControl.App_Code
         public void StartPoint()
         {
             // The server thread starts only for a positive port; the constructor sets 7911.
-            if (Thriftpoint > 0)
+            if (ThriftPort > 0)
             {
                 UpMaterialThriftThread =
                   new Thread(new ParameterizedThreadStart(StartScanThriftLogic));
-                UpMaterialThriftThread.Start(Thriftpoint);
+                UpMaterialThriftThread.Start(ThriftPort);
             }
 
             // Pushing the cart number needs a client address and port to reach, so without them
@@ -121,16 +121,16 @@ namespace CentralControl.App_Code
         /// Hooks the four remote calls to the methods of this class and starts the Thrift server on
         /// the given port; Start is expected to block this thread.
         /// </summary>
-        private void StartScanThriftLogic(object thriftpoint)
+        private void StartScanThriftLogic(object thriftport)
         {
-            int point = Convert.ToInt32(thriftpoint);
+            int port = Convert.ToInt32(thriftport);
                 PELDEREL.Thrift.ThriftServiceImp thriftservice = new PELDEREL.Thrift.ThriftServiceImp();
                 thriftservice.sendCarMaterialListEvent += SendCar;
                 thriftservice.SendCheckServerStateEvent += CheckServerState;
                 thriftservice.sendCheckBarcodeEvent += CheckMaterialCode;
                 thriftservice.sendMaterialListEvent += CheckProductListByMaterialCode;
                 PELDEREL.Thrift.ThriftCommon thrift = new PELDEREL.Thrift.ThriftCommon();
-                thrift.Start(thriftservice, point);
+                thrift.Start(thriftservice, port);
             
         }
 

@@ -29,7 +29,7 @@ namespace CentralControl.App_Code
         /// <summary>
         /// thrift端口
         /// </summary>
-        private Int32 Thriftpoint { get; set; }
+        private Int32 ThriftPort { get; set; }
         /// <summary>
         /// 是否正在读写PLC 确保数据完整
         /// </summary>
@@ -52,13 +52,13 @@ namespace CentralControl.App_Code
         /// fails, the null dereference is caught and logged, and the station keeps running with
         /// unset fields.
         /// </summary>
-        public Logic3001OffLine(PlcHelper plc, String nodeno, String outboxno, Int32 thrifthport)
+        public Logic3001OffLine(PlcHelper plc, String nodeno, String outboxno, Int32 thriftport)
         {
             try
             {
                 ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == nodeno);
                 BoxOutPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == outboxno);
-                Thriftpoint = thrifthport;
+                ThriftPort = thriftport;
                 if (ScanPoint != null)
                 {
                     LineNo = ScanPoint.LineCatchArea != null ? ScanPoint.LineCatchArea.LineNo : "1";
@@ -90,7 +90,7 @@ namespace CentralControl.App_Code
         public void StartPoint()
         {
             OffMaterialThriftThread = new Thread(StartScanThriftLogic);
-            OffMaterialThriftThread.Start(Thriftpoint);
+            OffMaterialThriftThread.Start(ThriftPort);
 
             //下件点信息通知上报线程
             OffClientThread = new Thread(NoticeMaterialInfo);
@@ -252,14 +252,14 @@ namespace CentralControl.App_Code
         /// <summary>
         /// 开启线程监听
         /// </summary>
-        /// <param name="thriftpoint"></param>
-        private void StartScanThriftLogic(object thriftpoint)
+        /// <param name="thriftport"></param>
+        private void StartScanThriftLogic(object thriftport)
         {
-            Int32 localpoint = Convert.ToInt32(thriftpoint);
+            Int32 localport = Convert.ToInt32(thriftport);
             ThriftServiceImp thriftimp = new ThriftServiceImp();
             thriftimp.SendOutLocatorBarcodeEvent += ScanOutLocatorBarCode;
             ThriftCommon tc = new ThriftCommon();
-            tc.Start(thriftimp, localpoint);
+            tc.Start(thriftimp, localport);
         }
         /// <summary>
         /// 下件点线程监听

@@ -94,13 +94,13 @@ namespace CentralControl.App_Code
         {
           // PlcSetting1 holds the destination area written to the controller, PlcSetting2 the
           // loading signal.
-          var carCodePoint = plcHelper.Read(ScanPoint.PlcSetting1);
+          var targetAreaPoint = plcHelper.Read(ScanPoint.PlcSetting1);
           var PointToLoading = plcHelper.Read(ScanPoint.PlcSetting2);
           //出库流程
           //若出库口重复请求，则不分配新的库位地址，且新的可出库箱不生成
           // A failed read (null, as when the PLC is busy or gone) is not taken for 0: the pass is
           // skipped, so a pending area is not overwritten with another cart's.
-          if (carCodePoint != null && PointToLoading != null && Convert.ToInt32(PointToLoading) == 0 && Convert.ToInt32(carCodePoint) == 0)
+          if (targetAreaPoint != null && PointToLoading != null && Convert.ToInt32(PointToLoading) == 0 && Convert.ToInt32(targetAreaPoint) == 0)
           {
             //找到预设出库车
             var preoffcar =
@@ -109,7 +109,7 @@ namespace CentralControl.App_Code
                   t =>
                     t.IsProOutLocator > 0 && t.IsOutLocator == 0
                     && t.IsOver == 0 && t.LocatorArea != null
-                    && t.LocatorArea.AreaType == 4 && t.LocatorArea.LineNo == LineNo);
+                    && t.LocatorArea.AreaType == (int)LineAreaType.进工位 && t.LocatorArea.LineNo == LineNo);
 
             // Stays null when a reserved cart was found first, so that cart goes straight to the
             // destination check below.
@@ -153,7 +153,7 @@ namespace CentralControl.App_Code
                                            && t.LoadingProduct.FirstOrDefault(p => p.productNo == offmaterialnew.MaterialNo) != null
                                            && t.HadNumber>0
                                            && t.IsOutLocator == 0 && t.LocatorId > 0 && t.IsProOutLocator == 0 
-                                           && t.LocatorArea != null && t.LocatorArea.AreaType == 4)
+                                           && t.LocatorArea != null && t.LocatorArea.AreaType == (int)LineAreaType.进工位)
                                          return LineNo == t.LocatorArea.LineNo;
                                        return false;
 
@@ -212,7 +212,7 @@ namespace CentralControl.App_Code
               // the front, and it may differ from the reserved cart.
               LocatorCar = StaticData.CarRealList.OrderBy(t => t.OptDt).FirstOrDefault(
                 t => t.LocatorId == preoffcar.LocatorId &&
-                     t.IsOutLocator == 0 && t.LocatorArea != null && t.LocatorArea.AreaType == 4
+                     t.IsOutLocator == 0 && t.LocatorArea != null && t.LocatorArea.AreaType == (int)LineAreaType.进工位
                 && t.LocatorArea.LineNo == LineNo);
               //但是找到的车与预订的车不同，所以要检查原预订车是否有其他物料
               //若有 则请求当前所有小车 是否有相同物料的小车
@@ -244,7 +244,7 @@ namespace CentralControl.App_Code
               var empty = false;
               var emptycar =
                 StaticData.CarRealList.Count(
-                  t => t.LocatorArea != null && t.LocatorArea.LineNo == LineNo && t.LocatorArea.AreaType == 4 && t.LoadingMaterial.Count == 0);
+                  t => t.LocatorArea != null && t.LocatorArea.LineNo == LineNo && t.LocatorArea.AreaType == (int)LineAreaType.进工位 && t.LoadingMaterial.Count == 0);
 
               if (emptycar > 0)
               {
@@ -255,7 +255,7 @@ namespace CentralControl.App_Code
                 // Groups empty carts by location and takes the first group in order of size, then
                 // its earliest-operated cart.
                 var emptyCarNum = StaticData.CarRealList.Where(t => t.LoadingMaterial.Count == 0 && t.IsOutLocator == 0 && t.LocatorId > 0 && t.LocatorArea != null &&
-                                                                    t.LocatorArea.AreaType == 4 && t.LocatorArea.LineNo == LineNo)
+                                                                    t.LocatorArea.AreaType == (int)LineAreaType.进工位 && t.LocatorArea.LineNo == LineNo)
                       .GroupBy(t => t.LocatorId)
                       .Select(g => g.OrderBy(f => g.Count())).OrderBy(t => t.Count())
                       .FirstOrDefault();
@@ -318,7 +318,7 @@ namespace CentralControl.App_Code
               logger.Log("node:" + ScanPoint.NodeNo + "  plc:" + ScanPoint.PlcSetting4.PlcNo + " mu:" + LocatorCar.LocatorArea.AreaNo);
             }
           }
-          else if (Convert.ToInt32(PointToLoading) == 1 && Convert.ToInt32(carCodePoint)>0)
+          else if (Convert.ToInt32(PointToLoading) == 1 && Convert.ToInt32(targetAreaPoint)>0)
           {
             // Once loading is signalled with an area still present, the area is cleared to 0 so
             // the next request can be handled.
