@@ -95,7 +95,7 @@ namespace CentralControl.Tests
         [Fact]
         public void StationsWithAnUnknownNodeStartWithoutEndingTheProgram()
         {
-            // Before, each of these threads died on its first pass and took the test host with it.
+            // A station thread that dereferenced the missing node would end the test host.
             new Logic1003InputLocator(StaticData.plcHelper, "9999").StartPoint();
             new Logic1005EmptyLocator(StaticData.plcHelper, "9999").StartPoint();
             new Logic1006EmptyLocator(StaticData.plcHelper, "9999").StartPoint();
