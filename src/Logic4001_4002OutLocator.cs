@@ -241,16 +241,11 @@ namespace CentralControl.App_Code
             {
               // Empty-cart fallback runs only when no material cart is at the front of any
               // location.
-              var empty = false;
               var emptycar =
                 StaticData.CarRealList.Count(
                   t => t.LocatorArea != null && t.LocatorArea.LineNo == LineNo && t.LocatorArea.AreaType == (int)LineAreaType.进工位 && t.LoadingMaterial.Count == 0);
 
               if (emptycar > 0)
-              {
-                empty = true;
-              }
-              if (empty)
               {
                 // Groups empty carts by location and takes the first group in order of size, then
                 // its earliest-operated cart.
