@@ -98,11 +98,11 @@ namespace CentralControl.App_Code
 
                             DBService.AddSystemLog(ScanPoint.NodeNo, cari);
 
-                           LineCatchArea emptyArea = null;
+                           LineCatchArea emptyCarArea = null;
                            // Only areas with AreaType 5 on line "1" are candidates, whatever
                            // LineNo holds. The first one in list order with spare capacity wins.
-                           var  emptyAreas = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1");
-                           foreach (var locator in emptyAreas)
+                           var  emptyCarAreas = StaticData.LineCatchAreaList.Where(t => t.AreaType == 5 && t.LineNo == "1");
+                           foreach (var locator in emptyCarAreas)
                            {
                                // Occupancy is counted from the in-memory carrier list. Example: if
                                // MaxNumber is 10 and 10 carriers already hold this Id, the area is
@@ -110,28 +110,28 @@ namespace CentralControl.App_Code
                                int n = StaticData.CarRealList.Count(t => t.LocatorId == locator.Id);
                                if (n < locator.MaxNumber)
                                {
-                                   emptyArea = locator;
+                                   emptyCarArea = locator;
                                    break;
                                }
                            }
 
-                           if (emptyArea != null)
+                           if (emptyCarArea != null)
                            {
                                // An unknown carrier has no record to update; it is still sent
                                // to the area.
                                if (cari != null)
                                {
                                    cari.OptDt = DateTime.Now;
-                                   cari.LocatorId = emptyArea.Id;
-                                   cari.LocatorArea = emptyArea;
+                                   cari.LocatorId = emptyCarArea.Id;
+                                   cari.LocatorArea = emptyCarArea;
                                    // The carrier record is saved before the PLC is told to move,
                                    // so the stored area is already set when the carrier leaves.
                                    DBService.ModifyRealCarinfoRecord(cari);
                                }
                                //通知plc可以动了
-                               plcHelper.Write(ScanPoint.PlcSetting4, emptyArea.AreaNo);
+                               plcHelper.Write(ScanPoint.PlcSetting4, emptyCarArea.AreaNo);
                                plcHelper.Write(ScanPoint.PlcSetting5, 1);
-                               log.Log("node:" + ScanPoint.NodeNo + "  plc:" + ScanPoint.PlcSetting4.PlcNo + " mu:" + emptyArea.AreaNo);
+                               log.Log("node:" + ScanPoint.NodeNo + "  plc:" + ScanPoint.PlcSetting4.PlcNo + " mu:" + emptyCarArea.AreaNo);
 
                                DBService.AddSystemLog(ScanPoint.NodeNo, cari);
                            }
