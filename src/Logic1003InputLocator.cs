@@ -32,7 +32,7 @@ namespace CentralControl.App_Code
 
             try
             {
-                // ScanPoint stays null if nodeno is unknown. The PLC reads below then throw, and
+                // ScanPoint stays null if nodeno is unknown. The PLC writes below then throw, and
                 // the exception is only logged, so the object is left without usable signals.
                 ScanPoint = StaticData.NodeSettingList.FirstOrDefault(t => t.NodeNo == nodeno);
 
